@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using static common_agent.Constants;
+using static opcua_agent.Defaults;
 
 namespace opcua_agent {
 
@@ -292,7 +292,7 @@ namespace opcua_agent {
         return new common_agent.Errors($"Property {write.Id.Name} {err.Message}");
       }
       if (!IsConnected()) {
-        return new common_agent.Errors($"Error while writing property {write.Id.Name}: {ErrDeviceNotConnected.Message}");
+        return new common_agent.Errors($"Error while writing property {write.Id.Name}: {ErrDeviceDisconnected.Message}");
       }
       if (!BuildNodeId(write.Id.Name, out string nodeIdName)){
         return Defaults.ErrBuildNodeId;
@@ -368,7 +368,7 @@ namespace opcua_agent {
       if ( securityMethod == "Sign&Encrypt" ) {
         securityMode = MessageSecurityMode.SignAndEncrypt;
       } else if ( !string.IsNullOrEmpty( securityMethod ) ) {
-        _ = Enum.TryParse( securityMethod, true, out securityMode );
+        _ = System.Enum.TryParse( securityMethod, true, out securityMode );
       }
       EndpointConfiguration endpointConfig = EndpointConfiguration.Create();
       EndpointDescription descriptionEP = null;

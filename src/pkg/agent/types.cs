@@ -3,7 +3,7 @@ using common_agent;
 
 namespace opcua_agent
 {
-    public static class Constants
+    public static class Defaults
     {
         public const string AgentType = "opc.ua";
         public const string IntervalKey = "interval";
@@ -21,6 +21,8 @@ namespace opcua_agent
         public static readonly Regex FullNodeIdRegex = new Regex(@"^ns=\d;(i=\d+|s=.+|g=\S+|b=\S+)$");
         public static readonly Regex PartialNodeIdRegex = new Regex(@"^(i=\d+|s=.+|g=\S+|b=\S+)$");
 
+        public readonly static Errors ErrNotFound = new Errors("not found");
+        public readonly static Errors ErrAlreadyExists = new Errors("already exists");
         public readonly static Errors ErrBuildNodeId = new Errors("Impossible to build node id");
         public readonly static Errors ErrDeviceDisconnected = new Errors("Device is disconnected");
         public readonly static Errors ErrConfigNotFound = new Errors("Configuration not found");
