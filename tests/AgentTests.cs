@@ -65,6 +65,12 @@ namespace opcua_agent_tests
             Expect("{ \"thingId\": \"1\", \"name\": \"connected\"");
             StandIn.Set("ns=2;s=temperature", JsonNode.Parse("21.5"));
             Expect("{ \"thingId\": \"1\", \"name\": \"temperature\", \"type\": \"SET_VALUE\", \"value\": 21.5 }");
+
+            Handle(Property(1, "temperature", "OPCUADOUBLE"), Property(1, "ns=12;s=humidity", "OPCUADOUBLE"));
+            StandIn.Set("ns=2;s=temperature", JsonNode.Parse("22.5"));
+            StandIn.Set("ns=12;s=humidity", JsonNode.Parse("40"));
+            Expect("{ \"thingId\": \"1\", \"name\": \"ns=12;s=humidity\", \"type\": \"SET_VALUE\", \"value\": 40 }");
+            Assert.Equal(2, _output.ToString().Split("\"value\": 22.5").Length);
         }
 
         [Fact]
@@ -82,7 +88,8 @@ namespace opcua_agent_tests
         [Fact]
         public void NamespaceChangeMovesPropertiesToTheNewNode()
         {
-            Handle(Config(3, 3), Property(3, "level", "OPCUADOUBLE"), Config(3, 4));
+            Handle(Config(3, 3), Property(3, "level", "OPCUADOUBLE"), Property(3, "ns=4;s=level", "OPCUADOUBLE"), Config(3, 4),
+                "{\"thingId\": \"3\", \"delete\": \"ns=4;s=level\"}");
             StandIn.Set("ns=4;s=level", JsonNode.Parse("2"));
             Expect("{ \"thingId\": \"3\", \"name\": \"level\", \"type\": \"SET_VALUE\", \"value\": 2 }");
         }

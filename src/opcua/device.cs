@@ -233,7 +233,7 @@ namespace opcua_agent {
       this._mapNodesProperties.AddOrUpdate( nodeIdName, property, ( k, _ ) => {
         return property;
       });
-      if ( !IsConnected() ){
+      if ( !IsConnected() || prop != null ){
         return ( resRes, null );
       }
       return ( resRes, Subscribe( nodeIdName, property ) );
@@ -488,12 +488,12 @@ namespace opcua_agent {
             if ( !Validator.HasNodeIdNotation( prop.Id.Name ) ) {
               this._notifications.Save( prop.Id.Name, new common_agent.Errors( $"Already registered as {nodeIdNameKey} for this namespace") );
               this._mapNodesProperties.TryUpdate( nodeIdNameKey, value, prop );
-              this._mapDuplicatedNodes.TryUpdate( nodeIdNameKey, prop, value );
+              this._mapDuplicatedNodes[nodeIdNameKey] = prop;
               return;
             }
             if ( !Validator.HasNodeIdNotation( value.Id.Name ) ) {
               this._notifications.Save( value.Id.Name, new common_agent.Errors( $"Already registered as {nodeIdNameKey} for this namespace") );
-              this._mapDuplicatedNodes.TryUpdate( nodeIdNameKey, value, prop );
+              this._mapDuplicatedNodes[nodeIdNameKey] = value;
             }
           } else {
             this._notifications.Remove( value.Id.Name );

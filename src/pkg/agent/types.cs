@@ -18,7 +18,7 @@ namespace opcua_agent
         public const string SecurityModeDefaultValue = "None";
         public const string ServerCertificateKey = "serverCertificate";
 
-        public static readonly Regex FullNodeIdRegex = new Regex(@"^ns=\d;(i=\d+|s=.+|g=\S+|b=\S+)$");
+        public static readonly Regex FullNodeIdRegex = new Regex(@"^ns=\d+;(i=\d+|s=.+|g=\S+|b=\S+)$");
         public static readonly Regex PartialNodeIdRegex = new Regex(@"^(i=\d+|s=.+|g=\S+|b=\S+)$");
 
         public readonly static Errors ErrNotFound = new Errors("not found");
