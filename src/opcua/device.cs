@@ -119,19 +119,19 @@ namespace opcua_agent {
     ///Return true if attributes are updated and an error
     public (bool, common_agent.Errors) UpdateAttributes( Struct attrs ){
       common_agent.Errors errRes = null;
-      bool resRes = false;
+      bool resUpdated = false;
       _lock.WaitOne();
       try {
         if ( this._attributes == null || !this._attributes.Equals( attrs ) ) {
           this._attributes = attrs;
-          resRes = true;
+          resUpdated = true;
         }
       } catch ( Exception e ) {
         errRes = new common_agent.Errors(e.Message);
       } finally {
         _lock.ReleaseMutex();
       }
-      return (resRes, errRes);
+      return (resUpdated, errRes);
     }
 
     //Configuration functions
@@ -139,38 +139,38 @@ namespace opcua_agent {
     ///Return the changed configuration fields and an error if error occurs.
     public (Dictionary<string, bool>, common_agent.Errors) SaveConfiguration( Gateway.Config config ) {
       common_agent.Errors errRes = null;
-      Dictionary<string, bool> resRes = new Dictionary<string, bool>();
+      Dictionary<string, bool> resChanged = new Dictionary<string, bool>();
       _lock.WaitOne();
       try {
         if ( this._config?.Value == null) {
           this._config = config;
-          resRes.Add( "interval", true );
-          resRes.Add( "namespace", true );
-          resRes.Add( "securityMethod", true );
-          resRes.Add( "securityPolicy", true );
-          resRes.Add( "url", true );
+          resChanged.Add( "interval", true );
+          resChanged.Add( "namespace", true );
+          resChanged.Add( "securityMethod", true );
+          resChanged.Add( "securityPolicy", true );
+          resChanged.Add( "url", true );
         } else if ( !this._config.Value.Equals( config.Value ) ) {
-          MapField<string, Value> newConfigFields = this._config.Value.Fields;
+          MapField<string, Value> configFields = this._config.Value.Fields;
           MapField<string, Value> newFields = config.Value.Fields;
-          if ( !newConfigFields["interval"].Equals( newFields["interval"] ) ) {
+          if ( !configFields["interval"].Equals( newFields["interval"] ) ) {
             this._config.Value.Fields["interval"] = newFields["interval"];
-            resRes.Add( "interval", true );
+            resChanged.Add( "interval", true );
           }
-          if ( !newConfigFields["namespace"].Equals( newFields["namespace"] ) ) {
+          if ( !configFields["namespace"].Equals( newFields["namespace"] ) ) {
             this._config.Value.Fields["namespace"] = newFields["namespace"];
-            resRes.Add( "namespace", true );
+            resChanged.Add( "namespace", true );
           }
-          if ( !newConfigFields["securityMethod"].Equals( newFields["securityMethod"] ) ) {
+          if ( !configFields["securityMethod"].Equals( newFields["securityMethod"] ) ) {
             this._config.Value.Fields["securityMethod"] = newFields["securityMethod"];
-            resRes.Add( "securityMethod", true );
+            resChanged.Add( "securityMethod", true );
           }
-          if ( !newConfigFields["securityPolicy"].Equals( newFields["securityPolicy"] ) ) {
+          if ( !configFields["securityPolicy"].Equals( newFields["securityPolicy"] ) ) {
             this._config.Value.Fields["securityPolicy"] = newFields["securityPolicy"];
-            resRes.Add( "securityPolicy", true );
+            resChanged.Add( "securityPolicy", true );
           }
-          if ( !newConfigFields["url"].Equals( newFields["url"] ) ) {
+          if ( !configFields["url"].Equals( newFields["url"] ) ) {
             this._config.Value.Fields["url"] = newFields["url"];
-            resRes.Add( "url", true );
+            resChanged.Add( "url", true );
           }
         }
       } catch (Exception e) {
@@ -178,7 +178,7 @@ namespace opcua_agent {
       } finally {
         _lock.ReleaseMutex();
       }
-      return (resRes, errRes);
+      return (resChanged, errRes);
     }
 
     public (Struct, common_agent.Errors) ConfigurationValue(){
@@ -217,10 +217,10 @@ namespace opcua_agent {
       if (!BuildNodeId( property.Id.Name, out string nodeIdName)){
         return ( false, Defaults.ErrBuildNodeId );
       }
-      bool resRes = false;
+      bool resUpdated = false;
       var (resProperty, resErr) = FindProperty( property.Id.Name );
       if (resErr == null){
-        resRes = this._properties.TryUpdate( property.Id.Name, property, resProperty );
+        resUpdated = this._properties.TryUpdate( property.Id.Name, property, resProperty );
       } else {
         this._properties.TryAdd( property.Id.Name, property );
       }
@@ -228,15 +228,15 @@ namespace opcua_agent {
         this._mapDuplicatedNodes.AddOrUpdate( nodeIdName, property, ( k, _ ) => {
           return property;
         });
-        return ( resRes, new common_agent.Errors( $"Already registered as {nodeIdName} for this namespace") );
+        return ( resUpdated, new common_agent.Errors( $"Already registered as {nodeIdName} for this namespace") );
       }
       this._mapNodesProperties.AddOrUpdate( nodeIdName, property, ( k, _ ) => {
         return property;
       });
       if ( !IsConnected() || prop != null ){
-        return ( resRes, null );
+        return ( resUpdated, null );
       }
-      return ( resRes, Subscribe( nodeIdName, property ) );
+      return ( resUpdated, Subscribe( nodeIdName, property ) );
     }
 
     public common_agent.Errors DeleteProperty( string name ) {
@@ -473,9 +473,9 @@ namespace opcua_agent {
       this._mapNodesProperties.Clear();
       this._mapDuplicatedNodes.Clear();
       List<Task> tasks = new List<Task>();
-      var arrPorperties = this._properties.ToArray();
-      for ( int i = 0; i < arrPorperties.Length; i++ ){
-        var (key, value ) = arrPorperties[i];
+      var arrProperties = this._properties.ToArray();
+      for ( int i = 0; i < arrProperties.Length; i++ ){
+        var (key, value ) = arrProperties[i];
         tasks.Add(new Task( () => {
           if (!BuildNodeId( key, out string nodeIdNameKey)) {
             this._notifications.Save( key, Defaults.ErrBuildNodeId );
@@ -587,21 +587,21 @@ namespace opcua_agent {
 
     private void SubscriptionDelegate( MonitoredItem item, MonitoredItemNotificationEventArgs e ) {
       var updates = new common_agent.UpdateBuilder();
-      if ( !this._mapNodesProperties.TryGetValue( item.StartNodeId.ToString(), out Gateway.Property para ) ) {
+      if ( !this._mapNodesProperties.TryGetValue( item.StartNodeId.ToString(), out Gateway.Property property ) ) {
         return;
       }
       try {
         foreach ( DataValue value in item.DequeueValues() ) {
-          (Value newValue, common_agent.Errors resNotification) = Encoder.ToValue( (common_agent.DataTypes)para.Type, value);
-          updates.AddDelta( ThingId(), para.Id.Name, Gateway.Delta.Types.DeltaType.SetValue, newValue );
+          (Value newValue, common_agent.Errors resNotification) = Encoder.ToValue( (common_agent.DataTypes)property.Type, value);
+          updates.AddDelta( ThingId(), property.Id.Name, Gateway.Delta.Types.DeltaType.SetValue, newValue );
           if (resNotification != null) {
-            this._notifications.Save( para.Id.Name, resNotification ); 
+            this._notifications.Save( property.Id.Name, resNotification ); 
           } else {
-            this._notifications.Remove( para.Id.Name );
+            this._notifications.Remove( property.Id.Name );
           }
         }
       } catch ( Exception err ) {
-        this._sender.UpdateValue( common_agent.ProtoUtils.StateUpdate( ThingId(), "with_error", $"Error while monitoring property {para.Id.Name}: {err.Message}" ) );
+        this._sender.UpdateValue( common_agent.ProtoUtils.StateUpdate( ThingId(), "with_error", $"Error while monitoring property {property.Id.Name}: {err.Message}" ) );
         EnableStateUpdate( true );
       }
       if ( updates.Count() > 0) {
