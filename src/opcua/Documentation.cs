@@ -25,10 +25,10 @@ namespace opcua_agent
             var assembly = System.Reflection.Assembly.GetExecutingAssembly();
             var mdOutput = new List<string>();
             foreach (var stream in Files
-                                     .Select(src => assembly!.GetManifestResourceStream($"{Directory}.{src}"))
+                                     .Select(src => assembly.GetManifestResourceStream($"{Directory}.{src}"))
                                      .Where(stream => stream != null))
             {
-                using var file = new StreamReader(stream!);
+                using var file = new StreamReader(stream);
                 mdOutput.Add(file.ReadToEndAsync().Result);
 
             }

@@ -51,7 +51,7 @@ namespace opcua_agent
             if (id.StartsWith("i=", StringComparison.Ordinal)) return new NodeId(Convert.ToUInt32(this.Identifier, CultureInfo.InvariantCulture), this.Namespace);
             if (id.StartsWith("s=", StringComparison.Ordinal)) return new NodeId(this.Identifier, this.Namespace);
             if (id.StartsWith("g=", StringComparison.Ordinal)) return new NodeId(new Guid(this.Identifier), this.Namespace);
-            if (id.StartsWith("b=", StringComparison.Ordinal)) return new NodeId(Convert.FromBase64String(this.Identifier)!, this.Namespace);
+            if (id.StartsWith("b=", StringComparison.Ordinal)) return new NodeId(Convert.FromBase64String(this.Identifier), this.Namespace);
             throw new ServiceResultException(StatusCodes.BadNodeIdInvalid, "invalid node id");
         }
     }

@@ -35,7 +35,7 @@ namespace opcua_agent
         /// <summary>Validate the MonitoredItem to use when registering this node with the OPC-UA server.</summary>
         public MonitoredItem GenerateMonitoredItem(MonitoredItem template)
         {
-            var item = template! != null ? new MonitoredItem(template) : new MonitoredItem();
+            var item = template != null ? new MonitoredItem(template) : new MonitoredItem();
             item.StartNodeId = NodeId;
             item.AttributeId = Opc.Ua.Attributes.Value;
             item.MonitoringMode = MonitoringMode.Reporting;

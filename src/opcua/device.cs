@@ -305,7 +305,7 @@ namespace opcua_agent {
         return new common_agent.Errors($"Property {write.Id.Name} node id name {nodeIdName} not found");
       }
       try {
-        var dataType = (common_agent.DataTypes)property.Type;
+        var dataType = property.Type;
         var writeValue = new WriteValue {
           NodeId = new NodeId( nodeIdName ),
           AttributeId = Attributes.Value
@@ -592,7 +592,7 @@ namespace opcua_agent {
       }
       try {
         foreach ( DataValue value in item.DequeueValues() ) {
-          (Value newValue, common_agent.Errors resNotification) = Encoder.ToValue( (common_agent.DataTypes)property.Type, value);
+          (Value newValue, common_agent.Errors resNotification) = Encoder.ToValue( property.Type, value);
           updates.AddDelta( ThingId(), property.Id.Name, Gateway.Delta.Types.DeltaType.SetValue, newValue );
           if (resNotification != null) {
             this._notifications.Save( property.Id.Name, resNotification ); 
