@@ -144,33 +144,33 @@ namespace opcua_agent {
       try {
         if ( this._config?.Value == null) {
           this._config = config;
-          resChanged.Add( "interval", true );
-          resChanged.Add( "namespace", true );
-          resChanged.Add( "securityMethod", true );
-          resChanged.Add( "securityPolicy", true );
-          resChanged.Add( "url", true );
+          resChanged.Add( IntervalKey, true );
+          resChanged.Add( NamespaceKey, true );
+          resChanged.Add( SecurityModeKey, true );
+          resChanged.Add( SecurityPolicyKey, true );
+          resChanged.Add( UrlKey, true );
         } else if ( !this._config.Value.Equals( config.Value ) ) {
           MapField<string, Value> configFields = this._config.Value.Fields;
           MapField<string, Value> newFields = config.Value.Fields;
-          if ( !configFields["interval"].Equals( newFields["interval"] ) ) {
-            this._config.Value.Fields["interval"] = newFields["interval"];
-            resChanged.Add( "interval", true );
+          if ( !configFields[IntervalKey].Equals( newFields[IntervalKey] ) ) {
+            this._config.Value.Fields[IntervalKey] = newFields[IntervalKey];
+            resChanged.Add( IntervalKey, true );
           }
-          if ( !configFields["namespace"].Equals( newFields["namespace"] ) ) {
-            this._config.Value.Fields["namespace"] = newFields["namespace"];
-            resChanged.Add( "namespace", true );
+          if ( !configFields[NamespaceKey].Equals( newFields[NamespaceKey] ) ) {
+            this._config.Value.Fields[NamespaceKey] = newFields[NamespaceKey];
+            resChanged.Add( NamespaceKey, true );
           }
-          if ( !configFields["securityMethod"].Equals( newFields["securityMethod"] ) ) {
-            this._config.Value.Fields["securityMethod"] = newFields["securityMethod"];
-            resChanged.Add( "securityMethod", true );
+          if ( !configFields[SecurityModeKey].Equals( newFields[SecurityModeKey] ) ) {
+            this._config.Value.Fields[SecurityModeKey] = newFields[SecurityModeKey];
+            resChanged.Add( SecurityModeKey, true );
           }
-          if ( !configFields["securityPolicy"].Equals( newFields["securityPolicy"] ) ) {
-            this._config.Value.Fields["securityPolicy"] = newFields["securityPolicy"];
-            resChanged.Add( "securityPolicy", true );
+          if ( !configFields[SecurityPolicyKey].Equals( newFields[SecurityPolicyKey] ) ) {
+            this._config.Value.Fields[SecurityPolicyKey] = newFields[SecurityPolicyKey];
+            resChanged.Add( SecurityPolicyKey, true );
           }
-          if ( !configFields["url"].Equals( newFields["url"] ) ) {
-            this._config.Value.Fields["url"] = newFields["url"];
-            resChanged.Add( "url", true );
+          if ( !configFields[UrlKey].Equals( newFields[UrlKey] ) ) {
+            this._config.Value.Fields[UrlKey] = newFields[UrlKey];
+            resChanged.Add( UrlKey, true );
           }
         }
       } catch (Exception e) {
@@ -357,14 +357,14 @@ namespace opcua_agent {
         return (null, this._notifications);
       }
       MapField<string, Value> fields = ConfigurationFields();
-      string url = fields.ContainsKey("url") ? fields["url"].StringValue : "";
+      string url = fields.ContainsKey(UrlKey) ? fields[UrlKey].StringValue : "";
       if ( url.StartsWith( "https" ) && !url.EndsWith( "/discovery" ) ) {
         url += "/discovery";
       }
       var uri = new Uri( url );
       var securityMode = MessageSecurityMode.None;
-      string securityPolicy = fields.ContainsKey("securityPolicy") ? fields["securityPolicy"].StringValue : "None";
-      string securityMethod = fields.ContainsKey("securityMethod") ? fields["securityMethod"].StringValue : "None";
+      string securityPolicy = fields.ContainsKey(SecurityPolicyKey) ? fields[SecurityPolicyKey].StringValue : SecurityPolicyDefaultValue;
+      string securityMethod = fields.ContainsKey(SecurityModeKey) ? fields[SecurityModeKey].StringValue : SecurityModeDefaultValue;
       if ( securityMethod == "Sign&Encrypt" ) {
         securityMode = MessageSecurityMode.SignAndEncrypt;
       } else if ( !string.IsNullOrEmpty( securityMethod ) ) {
@@ -392,10 +392,10 @@ namespace opcua_agent {
       if ( descriptionEP == null ) {
         return (new common_agent.Errors( "Endpoint not found" ), null);
       }
-      if ( !opcuaConfig.ContainsKey("ApplicationConfiguration")) {
+      if ( !opcuaConfig.ContainsKey(ApplicationConfigurationKey)) {
         return (new common_agent.Errors("OPC UA ApplicationConfiguration not found"), null);
       }
-      var applicationCfg = (ApplicationConfiguration)opcuaConfig["ApplicationConfiguration"];
+      var applicationCfg = (ApplicationConfiguration)opcuaConfig[ApplicationConfigurationKey];
       if ( securityPolicy != "None" ) {
         common_agent.Errors errCert = Encoder.PrepareCertificate( applicationCfg, ConfigurationFields() );
         if ( errCert != null ){
@@ -404,8 +404,8 @@ namespace opcua_agent {
       }
       var endpointCfg = EndpointConfiguration.Create( applicationCfg );
       var endpointCfd = new ConfiguredEndpoint( null, descriptionEP, endpointCfg );
-      string username = opcuaConfig.ContainsKey("username") ? ((Value)opcuaConfig["username"]).StringValue : "";
-      string password = opcuaConfig.ContainsKey("password") ? ((Value)opcuaConfig["password"]).StringValue : "";
+      string username = opcuaConfig.ContainsKey(UsernameKey) ? ((Value)opcuaConfig[UsernameKey]).StringValue : "";
+      string password = opcuaConfig.ContainsKey(PasswordKey) ? ((Value)opcuaConfig[PasswordKey]).StringValue : "";
       UserIdentity userIdentity = string.IsNullOrEmpty( username ) ? new UserIdentity( new AnonymousIdentityToken() ) : new UserIdentity( username, password ) ;
       try {
         this._session = Session.Create(applicationCfg, endpointCfd, false, "VELVORO OPC UA Agent " + ThingId().ToString(), 60000, userIdentity, null ).Result;
@@ -521,7 +521,7 @@ namespace opcua_agent {
         nodeIdName = name;
         return true;
       }
-      if (!ConfigurationFields().TryGetValue("namespace", out Value nsValue)) {
+      if (!ConfigurationFields().TryGetValue(NamespaceKey, out Value nsValue)) {
         nodeIdName = null;
         return false;
       }
@@ -565,7 +565,7 @@ namespace opcua_agent {
         return new common_agent.Errors("Impossible to subscribe");
       }
       try {
-        if ( !ConfigurationFields().TryGetValue( "interval", out Value interval ) ) {
+        if ( !ConfigurationFields().TryGetValue( IntervalKey, out Value interval ) ) {
           interval = Value.ForNumber( -1);
         }
         var monitoredItem = new MonitoredItem(this._subscription.DefaultItem) {
